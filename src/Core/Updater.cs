@@ -86,8 +86,7 @@ namespace DrareBex.Launcher.Core
                     using (var stream = File.OpenRead(GamePath(file.Path)))
                     using (var sha = SHA256.Create())
                     {
-                        if (!string.Equals(Hex(sha.ComputeHash(stream)), file.Sha256, StringComparison.OrdinalIgnoreCase))
-                            missing.Add(file);
+                        if (!SameHash(sha.ComputeHash(stream), file.Sha256)) missing.Add(file);
                     }
                     done += file.Size;
                     progress?.Report(new UpdateProgress("Verifying", done, total));
@@ -164,7 +163,7 @@ namespace DrareBex.Launcher.Core
                             progress?.Invoke(read);
                         }
                         sha.TransformFinalBlock(buffer, 0, 0);
-                        if (written != size || !string.Equals(Hex(sha.Hash), sha256, StringComparison.OrdinalIgnoreCase))
+                        if (written != size || !SameHash(sha.Hash, sha256))
                             throw new InvalidOperationException($"The download of {blob} is damaged.");
                     }
                 }
@@ -203,7 +202,9 @@ namespace DrareBex.Launcher.Core
             catch (SerializationException) { return null; }
         }
 
-        private static string Hex(byte[] hash) => BitConverter.ToString(hash).Replace("-", "");
+        /// <summary>Manifests may write the hex digest in either case.</summary>
+        private static bool SameHash(byte[] hash, string sha256)
+            => string.Equals(BitConverter.ToString(hash).Replace("-", ""), sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>What an update must do to bring the installed game to a manifest.</summary>
