@@ -185,14 +185,20 @@ namespace DrareBex.Launcher.Core
 
         public static void Uninstall(string root)
         {
-            var desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ProductName + ".lnk");
-            var start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), ProductName + ".lnk");
-            foreach (var lnk in new[] { desktop, start })
+            // Only the default install is registered. A custom folder made no shortcuts and no
+            // entry, so removing it leaves the default install's in place.
+            if (string.Equals(Path.GetFullPath(InstalledExe(root)), Path.GetFullPath(InstalledExe(DefaultInstallRoot)),
+                              StringComparison.OrdinalIgnoreCase))
             {
-                try { if (File.Exists(lnk)) File.Delete(lnk); } catch { }
+                var desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ProductName + ".lnk");
+                var start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), ProductName + ".lnk");
+                foreach (var lnk in new[] { desktop, start })
+                {
+                    try { if (File.Exists(lnk)) File.Delete(lnk); } catch { }
+                }
+                // No error is raised when the entry was never registered.
+                try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false); } catch { }
             }
-            // No error is raised when the entry was never registered.
-            try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false); } catch { }
 
             Log.Info("Uninstalling from " + root);
             // The folder cannot be deleted while this process is still inside it.
