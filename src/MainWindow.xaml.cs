@@ -17,7 +17,7 @@ namespace DrareBex.Launcher
         /// the resulting OperationCanceledException is swallowed in RunUpdateAsync.
         /// </summary>
         private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
-        private DrareBex.Launcher.Core.Manifest _manifest;
+        private Manifest _manifest;
         private bool _busy;
 
         public MainWindow()
